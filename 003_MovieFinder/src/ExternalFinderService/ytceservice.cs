@@ -1,0 +1,15 @@
+namespace MovieFinder.ExternalFinderService {
+    using System.Xml.Serialization;
+    using System.Web.Services.Protocols;
+    using System.Web.Services;
+    
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.4918")]
+    public delegate void GetServerMovieCompletedEventHandler(object sender, GetServerMovieCompletedEventArgs e);
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.4918")]
+    public delegate void GetServerYoutubeMovieCompletedEventHandler(object sender, GetServerYoutubeMovieCompletedEventArgs e);
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.4918")]
+    public delegate void GetServerMovieHQCompletedEventHandler(object sender, GetServerMovieHQCompletedEventArgs e);
+}

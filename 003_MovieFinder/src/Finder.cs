@@ -1,0 +1,12 @@
+using System;
+using System.Web;
+using ClipExtractor.Business;
+using MovieFinder.ExtendedSolutions;
+
+namespace MovieFinder
+{
+  /// <summary>
+  /// Handler signature for finder events that carry plain EventArgs.
+  /// </summary>
+  public delegate void FinderEventHandler(object sender, EventArgs e);
+}
