@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using ClipExtractor.Business;
 using MovieFinder.ExtendedSolutions;
 
 namespace MovieFinder

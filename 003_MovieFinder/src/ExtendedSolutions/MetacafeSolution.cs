@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Net.Configuration;
 using System.Net.Security;
-using MovieFinder.JsonObjects;
 using System.ComponentModel;
 using MovieFinder.Tools;
 

@@ -7,7 +7,6 @@ using System.IO;
 using System.Xml;
 using System.Net.Configuration;
 using System.Net.Security;
-using MovieFinder.JsonObjects;
 using System.ComponentModel;
 using MovieFinder.Tools;
 

@@ -19,10 +19,14 @@ namespace MovieFinder.ExtendedSolutions
         {
             try
             {
-                // Two page layouts are tried, but only group 1, from the "flv_url=" form, is read.
-                // A page using only the addVariable form puts its URL in group 2 and so yields
-                // null.
-                string movieUrlRaw = new Regex("flv_url=(http\\S+?\\.(?:mp4|flv).*?)&amp;|\\.addVariable\\(.flv_url.+?'(http\\S+?)'").Match(pageContent).Groups[1].Value;
+                // Two page layouts are tried: group 1 holds the URL of the "flv_url=" form, group 2
+                // that of the addVariable form.
+                Match urlMatch = new Regex("flv_url=(http\\S+?\\.(?:mp4|flv).*?)&amp;|\\.addVariable\\(.flv_url.+?'(http\\S+?)'").Match(pageContent);
+                string movieUrlRaw = urlMatch.Groups[1].Value;
+                if (string.IsNullOrEmpty(movieUrlRaw))
+                {
+                    movieUrlRaw = urlMatch.Groups[2].Value;
+                }
                 // The title is taken only when it ends with " - XVIDEOS.COM"; otherwise the name
                 // falls back to "Unknown".
                 string name = new Regex("<title>(.+?) - XVIDEOS\\.COM</title>").Match(pageContent).Groups[1].Value;

@@ -6,7 +6,6 @@ using System.Web;
 using System.IO;
 using System.Net.Configuration;
 using System.Net.Security;
-using MovieFinder.JsonObjects;
 using System.ComponentModel;
 using MovieFinder.Tools;
 
