@@ -15,6 +15,13 @@ namespace Tests
     /// </summary>
     public class LocalJobTests
     {
+        internal static void AssertMovie(string movieUrl, string name, string description, Movie movie)
+        {
+            Assert.Equal(movieUrl, movie.MovieUrl);
+            Assert.Equal(name, movie.Name);
+            Assert.Equal(description, movie.Description);
+        }
+
         [Fact]
         public void ExcludedTabsNameTheDownloadTabAndCallersCannotChangeThem()
         {
@@ -59,11 +66,8 @@ namespace Tests
                 "var videoPath = sGlobalFileName + 'cat.flv';\n" +
                 "flashVars.icon = \"abc123\";";
 
-            Movie movie = new BreakSolution().GetMovie("http://www.break.com/index/funny-cat.html", page);
-
-            Assert.Equal("http://media1.break.com/dnet/media/2010/5/cat.flv?abc123", movie.MovieUrl);
-            Assert.Equal("Funny Cat", movie.Name);
-            Assert.Equal("A cat's \"jump\" here", movie.Description);
+            AssertMovie("http://media1.break.com/dnet/media/2010/5/cat.flv?abc123", "Funny Cat", "A cat's \"jump\" here",
+                new BreakSolution().GetMovie("http://www.break.com/index/funny-cat.html", page));
         }
 
         [Fact]
@@ -72,11 +76,8 @@ namespace Tests
             string page = "<title> A clip </title><embed flashvars=\"file=http://www.ianand.tv/videos/clip.flv&autostart=true\" />" +
                 "<span id=\"lblmessage\">Nice clip</span>";
 
-            Movie movie = new IanandSolution().GetMovie("http://www.ianand.tv/clip.aspx", page, true);
-
-            Assert.Equal("http://www.ianand.tv/videos/clip.flv", movie.MovieUrl);
-            Assert.Equal("A clip", movie.Name);
-            Assert.Equal("Nice clip", movie.Description);
+            AssertMovie("http://www.ianand.tv/videos/clip.flv", "A clip", "Nice clip",
+                new IanandSolution().GetMovie("http://www.ianand.tv/clip.aspx", page, true));
         }
 
         [Fact]
@@ -85,11 +86,8 @@ namespace Tests
             string mediaData = "{\"mediaURL\":\"http:\\/\\/v.mccont.com\\/ItemFiles\\/cat.flv\",\"key\":\"k1\"}";
             string page = "<param name=\"flashvars\" value=\"title=Cat%20Show&description=Fun&mediaData=" + Uri.EscapeDataString(mediaData) + "\" />";
 
-            Movie movie = new MetacafeSolution().GetMovie("http://www.metacafe.com/watch/1/cat_show/", page);
-
-            Assert.Equal("http://v.mccont.com/ItemFiles/cat.flv?__gda__=k1", movie.MovieUrl);
-            Assert.Equal("Cat Show", movie.Name);
-            Assert.Equal("Fun", movie.Description);
+            AssertMovie("http://v.mccont.com/ItemFiles/cat.flv?__gda__=k1", "Cat Show", "Fun",
+                new MetacafeSolution().GetMovie("http://www.metacafe.com/watch/1/cat_show/", page));
         }
 
         [Fact]

@@ -10,20 +10,13 @@ namespace Tests
     /// </summary>
     public class SiteJobTests : StandInTest
     {
-        private static void AssertMovie(string movieUrl, string name, string description, Movie movie)
-        {
-            Assert.Equal(movieUrl, movie.MovieUrl);
-            Assert.Equal(name, movie.Name);
-            Assert.Equal(description, movie.Description);
-        }
-
         [Fact]
         public void CollegeHumorReadsTheVideoXml()
         {
             Serve("www.collegehumor.com/moogaloop/video:1234567",
                 "<videos><video><file>http://media.collegehumor.com/clip.flv</file><caption> Tom &amp;amp; Jerry </caption></video></videos>");
 
-            AssertMovie("http://media.collegehumor.com/clip.flv", "Tom & Jerry", "unknown",
+            LocalJobTests.AssertMovie("http://media.collegehumor.com/clip.flv", "Tom & Jerry", "unknown",
                 new CollegeHumorSolution().GetMovie("http://www.collegehumor.com/video:1234567/tom", ""));
         }
 
@@ -32,7 +25,7 @@ namespace Tests
         {
             Serve("crackle.com/App/VidDetails.ashx?flags=-1&id=2345678", "<?xml version=\"1.0\"?><v m=\"9\" p=\"a/b_\" t=\"First\" d=\"One\" />");
 
-            AssertMovie("http://media10.crackle.com/a/b_c400.flv", "First", "One",
+            LocalJobTests.AssertMovie("http://media10.crackle.com/a/b_c400.flv", "First", "One",
                 new CrackleSolution().GetMovie("http://crackle.com/c/Show/Episode/2345678", ""));
         }
 
@@ -46,7 +39,7 @@ namespace Tests
             Serve("crackle.com/app/Playlist.ashx?id=456", "<?xml version=\"1.0\"?><p tn=\"thumbs/1234567_tn.jpg\" />");
             Serve("crackle.com/App/VidDetails.ashx?flags=-1&id=1234567", "<?xml version=\"1.0\"?><v m=\"0\" p=\"c/d_\" t=\"Second\" d=\"Two\" />");
 
-            AssertMovie("http://media01.crackle.com/c/d_c400.flv", "Second", "Two",
+            LocalJobTests.AssertMovie("http://media01.crackle.com/c/d_c400.flv", "Second", "Two",
                 new CrackleSolution().GetMovie("http://crackle.com/c/Show", "<a href=\"/p?fpl=456&x=1\">"));
         }
 
@@ -58,11 +51,11 @@ namespace Tests
             Serve("www.dailymotion.com/video/x2tvigle", "new SWFObject(\"http://pub.tvigle.ru/swf/player.swf?prt=0a1b&id=987\", \"player\");");
             Serve("pub.tvigle.ru/xml/index.php?prt=0a1b&id=987&mode=1", "<video videoLink=\"http://pub.tvigle.ru/v/987.flv\" name=\"Tvigle clip\" />");
 
-            AssertMovie("http://www.dailymotion.com/cdn/hd.mp4", "Clip été", "Clip été",
+            LocalJobTests.AssertMovie("http://www.dailymotion.com/cdn/hd.mp4", "Clip été", "Clip été",
                 new DailyMotionSolution().GetMovie("http://www.dailymotion.com/video/x1clip", null, true));
             Assert.Equal("http://www.dailymotion.com/cdn/sd.flv",
                 new DailyMotionSolution().GetMovie("http://www.dailymotion.com/video/x1clip", null, false).MovieUrl);
-            AssertMovie("http://pub.tvigle.ru/v/987.flv", "Tvigle clip", "Tvigle clip",
+            LocalJobTests.AssertMovie("http://pub.tvigle.ru/v/987.flv", "Tvigle clip", "Tvigle clip",
                 new DailyMotionSolution().GetMovie("http://www.dailymotion.com/swf?videoId=x2tvigle", null, true));
         }
 
@@ -72,7 +65,7 @@ namespace Tests
             Serve("video.google.com/docinfo",
                 "{\"success\":true,\"Title\":\"Google clip\",\"Description\":\"A clip\",\"player\":\"/p.swf?videoUrl=http%3A%2F%2Fv1.googlevideo.com%2Fplay%3Fid%3D1\\u0026x=1\"}");
 
-            AssertMovie("http://v1.googlevideo.com/play?id=1", "Google clip", "A clip",
+            LocalJobTests.AssertMovie("http://v1.googlevideo.com/play?id=1", "Google clip", "A clip",
                 new GoogleVideoSolution().GetMovie("http://video.google.com/videoplay?docid=-1473847105436553302&hl=en", ""));
         }
 
@@ -83,7 +76,7 @@ namespace Tests
                 "<rss xmlns:media=\"m\" xmlns:myspace=\"s\"><channel><item><title>Space &amp;amp; time</title>" +
                 "<media:content url=\"http://content.myspace.com/clip.flv\" /><myspace:RTMPE url=\"rtmpe://fms.myspace.com/clip\" /></item></channel></rss>");
 
-            AssertMovie("http://content.myspace.com/clip.flv", "Space & time", "Space & time",
+            LocalJobTests.AssertMovie("http://content.myspace.com/clip.flv", "Space & time", "Space & time",
                 new MySpaceSolution().GetMovie("http://vids.myspace.com/index.cfm?fuseaction=vids.individual&VideoID=90569268", "<html></html>"));
         }
 
@@ -95,7 +88,7 @@ namespace Tests
             Serve("www.spike.com/ui/xml/mediaplayer/config.groovy?ifilmId=1172305",
                 "<configuration><gui><share><embed><title>Spike clip</title></embed></share></gui></configuration>");
 
-            AssertMovie("rtmp://cp1.edgefcs.net/ondemand/clip.flv", "Spike clip", "unknown",
+            LocalJobTests.AssertMovie("rtmp://cp1.edgefcs.net/ondemand/clip.flv", "Spike clip", "unknown",
                 new SpikeSolution().GetMovie("http://www.spike.com/video/clip/1172305", "<embed src=\"p.swf?ifilmId=1172305\">"));
         }
 
@@ -106,7 +99,7 @@ namespace Tests
                 "<rss xmlns:sf=\"s\" xmlns:media=\"m\"><channel><title>Cars & bikes</title><item><sf:mediapath>http://video.streetfire.net/clip.flv</sf:mediapath>" +
                 "<media:title>Cars &amp;amp; bikes</media:title><media:description> Fast </media:description></item></channel></rss>");
 
-            AssertMovie("http://video.sfstatic.com/clip.flv", "Cars & bikes", "Fast",
+            LocalJobTests.AssertMovie("http://video.sfstatic.com/clip.flv", "Cars & bikes", "Fast",
                 new StreetFireSolution().GetMovie("http://videos.streetfire.net/video/clip.htm", "<embed flashvars=\"video=abc-123&amp;x=1\">"));
         }
 
@@ -118,7 +111,7 @@ namespace Tests
             string page = "{config:{\"video\":{\"id\":1234,\"title\":\"Vimeo \\u2019clip\"},\"files\":{\"h264\":[\"sd\",\"hd\"]}," +
                 "\"request\":{\"signature\":\"sig1\",\"timestamp\":1290000000}}};";
 
-            AssertMovie("http://av.vimeo.com/hd.mp4", "Vimeo 'clip", "Vimeo 'clip",
+            LocalJobTests.AssertMovie("http://av.vimeo.com/hd.mp4", "Vimeo 'clip", "Vimeo 'clip",
                 new VimeoSolution().GetMovie("http://vimeo.com/1234", page, true));
         }
 
@@ -129,7 +122,7 @@ namespace Tests
             string page = "so_s.addVariable(\"user_id\", \"20697\");so_s.addVariable(\"clip_id\", \"13281291\");" +
                 "so_s.addVariable(\"video_id\", \"188855\");so_s.addVariable(\"swfURL\", \"http://cdn.xtube.com\");";
 
-            AssertMovie("http://cdn.xtube.com/videos/3dda03a6.flv", "unknown", "unknown",
+            LocalJobTests.AssertMovie("http://cdn.xtube.com/videos/3dda03a6.flv", "unknown", "unknown",
                 new XTubeSolution().GetMovie("http://www.xtube.com/watch.php?v=188855", page));
         }
 
@@ -141,7 +134,7 @@ namespace Tests
             string page = "var file_url = 'http://download.youporn.com/download/1/playlist.xspf';" +
                 "<meta name=\"description\" content=\"Hot clip. Watch Free Porn at YouPorn\" />";
 
-            AssertMovie("http://videos.youporn.com/clip.flv?a=1&b=2", "Hot clip", "Hot clip. Watch Free Porn at YouPorn",
+            LocalJobTests.AssertMovie("http://videos.youporn.com/clip.flv?a=1&b=2", "Hot clip", "Hot clip. Watch Free Porn at YouPorn",
                 new YouPornSolution().GetMovie("http://youporn.com/watch/1/", page));
         }
 
@@ -153,7 +146,7 @@ namespace Tests
                 "var swfConfig = {\"video_id\": \"abc123\", \"t\": \"tok1\", \"fmt_url_map\": \"" +
                 Uri.EscapeDataString("22|http://v1.youtube.com/hd,18|http://v2.youtube.com/mp4") + "\"};");
 
-            AssertMovie("http://v1.youtube.com/hd", "YT clip", "A YT clip",
+            LocalJobTests.AssertMovie("http://v1.youtube.com/hd", "YT clip", "A YT clip",
                 new YouTubeSolution().GetMovie("http://www.youtube.com/watch?v=abc123", null, true));
             Assert.Equal("http://www.youtube.com/get_video?video_id=abc123&t=tok1",
                 new YouTubeSolution().GetMovie("http://www.youtube.com/watch?v=abc123", null, false).MovieUrl);
