@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using MovieFinder.Tools;
 using Xunit;
@@ -66,6 +68,37 @@ namespace Tests
         }
 
         [Fact]
+        public void CancelledHttpDownloadCompletesAsCancelledAndTheStandInGoesOn()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "media.example.com"));
+            File.WriteAllBytes(Path.Combine(folder, "media.example.com/big.flv"), new byte[40000000]);
+            Serve("media.example.com/after.txt", "still here");
+            downloader.DownloadProgressChanged += delegate(object sender, SmartDownloadProgressChangedEventArgs e)
+            {
+                downloader.CancelAsync();
+            };
+            // The stand-in runs as its own program, as it is started by hand: the test host would
+            // outlive an exception left on one of its threads.
+            ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiteStandIn.exe") + " 0 " + folder);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            Process standIn = Process.Start(info);
+            try
+            {
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + new Regex(@":(\d+) ").Match(standIn.StandardOutput.ReadLine()).Groups[1].Value);
+
+                Download("http://media.example.com/big.flv");
+
+                Assert.True(completions[0].Cancelled);
+                Assert.Equal("still here", new WebClient().DownloadString("http://media.example.com/after.txt"));
+            }
+            finally
+            {
+                standIn.Kill();
+            }
+        }
+
+        [Fact]
         public void RtmpDownloadArrivesWholeWithTheToolsProgress()
         {
             byte[] clip = rtmp.WriteClip("short.flv", 50, 40);
@@ -86,11 +119,14 @@ namespace Tests
         public void CancelledRtmpDownloadCompletesAsCancelled()
         {
             // The tool asks for ten hours ahead, so frames an hour apart keep it waiting. Its first
-            // event, the ByteLength one, cancels it.
+            // event, the ByteLength one, cancels it, once: a second Kill may find the tool just gone.
             rtmp.WriteClip("long.flv", 20, 3600000);
             downloader.DownloadProgressChanged += delegate(object sender, SmartDownloadProgressChangedEventArgs e)
             {
-                downloader.CancelAsync();
+                if (progress.Count == 1)
+                {
+                    downloader.CancelAsync();
+                }
             };
 
             Stopwatch watch = Stopwatch.StartNew();
@@ -98,6 +134,14 @@ namespace Tests
 
             Assert.True(completions[0].Cancelled);
             Assert.True(watch.Elapsed.TotalSeconds < 10);
+        }
+
+        [Fact]
+        public void RtmpDownloadFromAnApplicationTheServerLacksCompletesWithTheError()
+        {
+            Download("rtmp://localhost:" + rtmp.Port + "/noapp/clip.flv");
+
+            Assert.Equal("Error downloading stream: Access Denied", completions[0].Error.Message);
         }
 
         [Fact]

@@ -29,10 +29,6 @@ namespace Tests
                 new CrackleSolution().GetMovie("http://crackle.com/c/Show/Episode/2345678", ""));
         }
 
-        /// <summary>
-        /// A test of its own: Crackle leaves its responses open, and the stand-in's proxy takes
-        /// two open connections at a time.
-        /// </summary>
         [Fact]
         public void CrackleLooksUpThePagesPlaylistForTheId()
         {
@@ -152,6 +148,19 @@ namespace Tests
                 new YouTubeSolution().GetMovie("http://www.youtube.com/watch?v=abc123", null, false).MovieUrl);
             Assert.Equal("http://v1.youtube.com/hd",
                 new IanandSolution().GetMovie("http://www.ianand.tv/clip.aspx", "<param name=\"movie\" value=\"http://www.youtube.com/v/abc123\">", true).MovieUrl);
+        }
+
+        [Fact]
+        public void SitesGiveTheirMovieOnEveryLookupInOneProcess()
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                CollegeHumorReadsTheVideoXml();
+                CrackleLooksUpThePagesPlaylistForTheId();
+                MySpaceReadsTheRssAndPrefersThePlainUrl();
+                SpikeReadsTheMediagenAndConfigXml();
+                YouPornReadsThePlaylistAndSkipsAds();
+            }
         }
 
         [Fact]

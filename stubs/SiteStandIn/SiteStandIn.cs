@@ -89,10 +89,12 @@ namespace Stubs
                     file = folder + "/" + uri.Host + uri.AbsolutePath;
                 }
 
+                // A client that asked through a proxy reads Proxy-Connection: without it, Mono sends
+                // a later request on this connection, which is closed after one answer.
                 byte[] response;
                 if (!File.Exists(file))
                 {
-                    response = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    response = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
                 }
                 else
                 {
@@ -103,13 +105,21 @@ namespace Stubs
                     }
                     else
                     {
-                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
                         response = new byte[head.Length + body.Length];
                         head.CopyTo(response, 0);
                         body.CopyTo(response, head.Length);
                     }
                 }
-                stream.Write(response, 0, response.Length);
+                try
+                {
+                    stream.Write(response, 0, response.Length);
+                }
+                catch (IOException)
+                {
+                    // The client closed the connection early, as a cancelled download does; an
+                    // exception left on this pool thread would end the whole stand-in.
+                }
             }
         }
 

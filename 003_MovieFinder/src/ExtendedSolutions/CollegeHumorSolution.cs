@@ -39,7 +39,10 @@ namespace MovieFinder.ExtendedSolutions
                     (HttpWebRequest)WebRequest.Create("http://www.collegehumor.com/moogaloop/video:" + id);
                 httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
-                xmlDoc.Load(httpWebRequest.GetResponse().GetResponseStream());
+                using (WebResponse response = httpWebRequest.GetResponse())
+                {
+                    xmlDoc.Load(response.GetResponseStream());
+                }
 
                 // The file and caption children of the first video element are required; a missing
                 // one throws and yields null.

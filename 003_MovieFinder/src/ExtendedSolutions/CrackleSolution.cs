@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Xml;
 using System.Text.RegularExpressions;
@@ -40,7 +41,10 @@ namespace MovieFinder.ExtendedSolutions
                 xmlDocuemnt.XmlResolver = null;
                 WebClient webClient = new WebClient();
 
-                xmlDocuemnt.Load(webClient.OpenRead("http://crackle.com/app/Playlist.ashx?id=" + fpl));
+                using (Stream stream = webClient.OpenRead("http://crackle.com/app/Playlist.ashx?id=" + fpl))
+                {
+                    xmlDocuemnt.Load(stream);
+                }
 
                 // Assumes the root element is the second child node, after the XML declaration.
                 string tn = xmlDocuemnt.ChildNodes[1].Attributes["tn"].Value;
@@ -69,7 +73,10 @@ namespace MovieFinder.ExtendedSolutions
                 xmlDocument.XmlResolver = null;
                 WebClient webClient = new WebClient();
 
-                xmlDocument.Load(webClient.OpenRead("http://crackle.com/App/VidDetails.ashx?flags=-1&" + idParam));
+                using (Stream stream = webClient.OpenRead("http://crackle.com/App/VidDetails.ashx?flags=-1&" + idParam))
+                {
+                    xmlDocument.Load(stream);
+                }
 
                 // The m attribute plus one names the media host, padded to two digits: 0 gives
                 // media01, 9 gives media10.

@@ -61,7 +61,10 @@ namespace MovieFinder.ExtendedSolutions
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serviceURI + "rss.ashx?cb=&type=video&videoID=" + id);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
-                xmlDoc.Load(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    xmlDoc.Load(response.GetResponseStream());
+                }
 
                 XmlNode mediaContent = xmlDoc.GetElementsByTagName("media:content")[0];
                 XmlNode rtmpContent = xmlDoc.GetElementsByTagName("myspace:RTMPE")[0];

@@ -81,14 +81,20 @@ namespace MovieFinder.ExtendedSolutions
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://www.spike.com/ui/xml/mediaplayer/mediagen.groovy?videoId=" + id);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                xmlDoc.Load(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    xmlDoc.Load(response.GetResponseStream());
+                }
 
                 //http://www.spike.com/ui/xml/mediaplayer/config.groovy?ifilmId=1172305
 
                 request = (HttpWebRequest)WebRequest.Create("http://www.spike.com/ui/xml/mediaplayer/config.groovy?ifilmId=" + id);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
-                xmlDoc2.Load(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    xmlDoc2.Load(response.GetResponseStream());
+                }
 
                 // A missing element here throws, and the outer catch then returns null. A missing
                 // title, by contrast, only falls back.

@@ -112,6 +112,7 @@ namespace MovieFinder.ExtendedSolutions
             StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
 
             string pageContent = reader.ReadToEnd();
+            reader.Close();
             // An empty body is reported as null. A network error throws out of GetMovie, because
             // there is no catch here.
             if (string.IsNullOrEmpty(pageContent))

@@ -2,7 +2,7 @@ namespace MovieFinder.ExternalFinderService {
     using System.Xml.Serialization;
     using System.Web.Services.Protocols;
     using System.Web.Services;
-
+    
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.4918")]
     public delegate void GetServerMovieCompletedEventHandler(object sender, GetServerMovieCompletedEventArgs e);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Web;
 
 namespace MovieFinder.Tools
@@ -143,8 +144,6 @@ namespace MovieFinder.Tools
 
             process = new Process();
             process.StartInfo = info;
-            // Without EnableRaisingEvents the Exited event would never fire.
-            process.EnableRaisingEvents = true;
 
             process.OutputDataReceived += new DataReceivedEventHandler(process_OutputDataReceived);
             process.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
@@ -156,14 +155,24 @@ namespace MovieFinder.Tools
             // pipe buffer cannot block the tool.
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+
+            // Without EnableRaisingEvents the Exited event would never fire. Set once the reads
+            // have begun, so that Exited waits for them even when the tool ends at once.
+            process.EnableRaisingEvents = true;
         }
 
         void process_Exited(object sender, EventArgs e)
         {
-            if (Exited != null)
+            // Waits until the last lines of standard error are read, so their messages come first.
+            // Another thread waits: HasExited in a message handler raises this on the reading one.
+            ThreadPool.QueueUserWorkItem(delegate
             {
-                Exited(sender, e);
-            }
+                ((Process)sender).WaitForExit();
+                if (Exited != null)
+                {
+                    Exited(sender, e);
+                }
+            });
         }
 
         /// <summary>
@@ -218,8 +227,9 @@ namespace MovieFinder.Tools
             else if (checkMessage == StreamerMessageType.InvalidHeader)
             {
                 //ERROR: ReadPacket, failed to read RTMP packet header
+                //ERROR: RTMP_ReadPacket, failed to read RTMP packet header
 
-                return new Regex(@"^ERROR: ReadPacket, failed to read RTMP packet header$");
+                return new Regex(@"^ERROR: (?:RTMP_)?ReadPacket, failed to read RTMP packet header$");
             }
             else if (checkMessage == StreamerMessageType.Error)
             {
