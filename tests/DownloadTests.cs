@@ -40,9 +40,9 @@ namespace Tests
             };
         }
 
-        private string Download(string address)
+        private string Download(string address, string name = "downloaded.flv")
         {
-            string target = Path.Combine(folder, "downloaded.flv");
+            string target = Path.Combine(folder, name);
             downloader.DownloadFileAsync(address, target);
             Assert.True(completed.WaitOne(30000));
             Thread.Sleep(200);
@@ -161,6 +161,9 @@ namespace Tests
                     RunTool("rtmpe://cp1.edgefcs.net/ondemand/clip.flv@playerUrl=http://www.metacafe.com/p.swf", tool));
                 Assert.Equal("-r rtmp://localhost:1/vod/clip.flv -o " + target,
                     RunTool("rtmp://localhost:1/vod/clip.flv", tool));
+                // A backslash at the end of a name stays in it and does not escape the closing quote.
+                Assert.Equal("-r rtmp://localhost:1/vod/clip.flv -o " + target + "\\",
+                    RunTool("rtmp://localhost:1/vod/clip.flv", tool, "downloaded.flv\\"));
             }
             finally
             {
@@ -168,11 +171,11 @@ namespace Tests
             }
         }
 
-        private string RunTool(string address, string tool)
+        private string RunTool(string address, string tool, string name = "downloaded.flv")
         {
             completions.Clear();
             completed.Reset();
-            Download(address);
+            Download(address, name);
             return File.ReadAllText(tool + ".args").Trim();
         }
     }

@@ -274,17 +274,20 @@ namespace MovieFinder.ExtendedSolutions
 
       request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
-      Stream s = request.GetResponse().GetResponseStream();
-      if (s == null) return null;
+      using (var response = request.GetResponse())
+      {
+        Stream s = response.GetResponseStream();
+        if (s == null) return null;
 
-      var reader = new StreamReader(s);
+        var reader = new StreamReader(s);
 
-      string result = reader.ReadToEnd();
+        string result = reader.ReadToEnd();
 
-      reader.Close();
-      s.Close();
+        reader.Close();
+        s.Close();
 
-      return result;
+        return result;
+      }
     }
 
     private static string UrlDecode(string str, Encoding e)

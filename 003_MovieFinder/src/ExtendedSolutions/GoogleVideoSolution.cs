@@ -64,10 +64,14 @@ namespace MovieFinder.ExtendedSolutions
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(GetGoogleRequestUrl(docID));
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
-            StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
+            string content;
+            using (WebResponse response = request.GetResponse())
+            {
+                StreamReader reader = new StreamReader(response.GetResponseStream());
 
-            string content = reader.ReadToEnd();
-            reader.Close();
+                content = reader.ReadToEnd();
+                reader.Close();
+            }
 
             // Unused; the result depends only on whether any videoUrl was found.
             bool success = new Regex("\"success\":true").IsMatch(content);

@@ -91,9 +91,12 @@ namespace MovieFinder.ExtendedSolutions
                 }
 
 
-                // Throws if there is no item or title, and the catch then discards the whole movie
-                // even though its URL is valid.
-                movie.Name = xmlDoc.GetElementsByTagName("item")[0]["title"].InnerText;
+                // A feed with no item or title still gives the movie, without a name.
+                try
+                {
+                    movie.Name = xmlDoc.GetElementsByTagName("item")[0]["title"].InnerText;
+                }
+                catch (Exception) { }
                 movie.Name = ExtendedFinder.CleanString(movie.Name);
 
                 movie.Description = movie.Name;

@@ -42,14 +42,14 @@ namespace MovieFinder.ExtendedSolutions
             {
                 Movie movie = new Movie();
 
-                // The page url is pasted unescaped into the query twice, as both the connection
-                // url and domain.
+                // The page url is escaped into the query twice, as both the connection url and
+                // domain, so its own query and fragment stay inside the playerinfo value.
                 string xmlUrl = "http://videos.streetfire.net/handlers/" +
                     "SFAsysPlayer_GetData.ashx?playerinfo" +
                     "={%20id:%27null%27,%20mode:%27stdvideo_from_id%27,%20note:%27true%27,%20pno:%27-1%27,%20cfg:%" +
                     "274482%27,%20playlistid:%27-1%27,%20video:%27" + video +
-                    "%27,%20album:%27null%27,%20photo:%27null%27,%20overlay:%27null%27,%20conurl:%27" + url +
-                    "%27,%20condomain:%27" + url + "%27,%20watchedlist:%27%27%20}";
+                    "%27,%20album:%27null%27,%20photo:%27null%27,%20overlay:%27null%27,%20conurl:%27" + Uri.EscapeDataString(url) +
+                    "%27,%20condomain:%27" + Uri.EscapeDataString(url) + "%27,%20watchedlist:%27%27%20}";
 
                 XmlDocument xmlDocument = new XmlDocument();
                 // Without a resolver the fetched XML cannot pull in outside DTDs or entities.
@@ -58,10 +58,14 @@ namespace MovieFinder.ExtendedSolutions
                 HttpWebRequest httpWebRequest =
                     (HttpWebRequest)WebRequest.Create(xmlUrl);
                 httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                StreamReader streamReader =
-                    new StreamReader(httpWebRequest.GetResponse().GetResponseStream());
-                string content = streamReader.ReadToEnd();
-                streamReader.Close();
+                string content;
+                using (WebResponse response = httpWebRequest.GetResponse())
+                {
+                    StreamReader streamReader =
+                        new StreamReader(response.GetResponseStream());
+                    content = streamReader.ReadToEnd();
+                    streamReader.Close();
+                }
 
                 // Bare ampersands inside non-CDATA titles would make LoadXml fail, so they are
                 // escaped first.

@@ -109,10 +109,14 @@ namespace MovieFinder.ExtendedSolutions
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-            StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
+            string pageContent;
+            using (WebResponse response = request.GetResponse())
+            {
+                StreamReader reader = new StreamReader(response.GetResponseStream());
 
-            string pageContent = reader.ReadToEnd();
-            reader.Close();
+                pageContent = reader.ReadToEnd();
+                reader.Close();
+            }
             // An empty body is reported as null. A network error throws out of GetMovie, because
             // there is no catch here.
             if (string.IsNullOrEmpty(pageContent))

@@ -151,7 +151,11 @@ namespace MovieFinder.Tools
             else if (currentMode == DownloadMode.Stream)
             {
                 // Stream errors arrive as messages before exit, so the handlers are attached
-                // before starting to catch the first message.
+                // before starting to catch the first message. The last stream's error, cancel and
+                // length are cleared first, so they are not reported for this one.
+                exception = null;
+                cancelled = false;
+                totalBytesToReceive = 0;
                 streamerShell = new StreamerShell();
                 streamerShell.CurrentPreset = DeterminePreset(address);
                 streamerShell.MessageReceived += new StreamerShell.MessageReceivedHandler(streamerShell_MessageReceived);

@@ -50,11 +50,14 @@ namespace MovieFinder.Tools
 
         public void CancelAsync()
         {
-            if (process != null)
+            lock (this)
             {
-                if (!process.HasExited)
+                if (process != null)
                 {
-                    process.Kill();
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
                 }
             }
         }
@@ -87,9 +90,10 @@ namespace MovieFinder.Tools
 
         private static string EscapeArgument(string value)
         {
-            // Only double quotes are escaped, because every argument is placed inside double
-            // quotes on the command line. Null passes through as null.
-            return value == null ? null : value.Replace("\"", "\\\"");
+            // Every argument is placed inside double quotes on the command line, so each double
+            // quote is escaped, and the backslashes before it or before the closing quote are
+            // doubled. Null passes through as null.
+            return value == null ? null : Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1");
         }
 
         private string GetCommandString(string address, string fileName)
@@ -171,6 +175,15 @@ namespace MovieFinder.Tools
                 if (Exited != null)
                 {
                     Exited(sender, e);
+                }
+                // Released after its last event; a later CancelAsync then finds no process to kill.
+                lock (this)
+                {
+                    if (process == sender)
+                    {
+                        process = null;
+                    }
+                    ((Process)sender).Dispose();
                 }
             });
         }
