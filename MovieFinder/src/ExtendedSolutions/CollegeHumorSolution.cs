@@ -11,8 +11,8 @@ namespace MovieFinder.ExtendedSolutions
         {
             // The id is the first run of at least five digits in the url, so a shorter number
             // elsewhere is skipped.
-            Regex dllRegex = new Regex(@"\d{5,}");
-            string id = dllRegex.Match(url).Value;
+            Regex idRegex = new Regex(@"\d{5,}");
+            string id = idRegex.Match(url).Value;
 
             if (string.IsNullOrEmpty(id))
             {

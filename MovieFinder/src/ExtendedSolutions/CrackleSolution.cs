@@ -12,8 +12,8 @@ namespace MovieFinder.ExtendedSolutions
         {
             // A seven-digit run in the url is the id; otherwise the page's fpl value is looked up
             // for it.
-            Regex dllRegex = new Regex(@"\d{7}");
-            string id = dllRegex.Match(url).Value;
+            Regex idRegex = new Regex(@"\d{7}");
+            string id = idRegex.Match(url).Value;
 
             if (string.IsNullOrEmpty(id))
             {
@@ -37,17 +37,17 @@ namespace MovieFinder.ExtendedSolutions
         {
             try
             {
-                XmlDocument xmlDocuemnt = new XmlDocument();
-                xmlDocuemnt.XmlResolver = null;
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.XmlResolver = null;
                 WebClient webClient = new WebClient();
 
                 using (Stream stream = webClient.OpenRead("http://crackle.com/app/Playlist.ashx?id=" + fpl))
                 {
-                    xmlDocuemnt.Load(stream);
+                    xmlDocument.Load(stream);
                 }
 
                 // Assumes the root element is the second child node, after the XML declaration.
-                string tn = xmlDocuemnt.ChildNodes[1].Attributes["tn"].Value;
+                string tn = xmlDocument.ChildNodes[1].Attributes["tn"].Value;
 
                 string id = new Regex(@"\d{7}").Match(tn).Value;
 

@@ -11,15 +11,15 @@ namespace MovieFinder.ExtendedSolutions
         public Movie GetMovie(string url, string pageContent)
         {
             Match match;
-            Regex dllRegex;
+            Regex videoRegex;
             try
             {
                 string video;
 
                 // Only the first "video=" value ending at an ampersand is used; no match leaves an
                 // empty id, which GenerateMovie turns into null.
-                dllRegex = new Regex(@"video=(.+?)&");
-                match = dllRegex.Match(pageContent);
+                videoRegex = new Regex(@"video=(.+?)&");
+                match = videoRegex.Match(pageContent);
                 video = match.Groups[1].Value;
 
                 return GenerateMovie(video, url);

@@ -9,34 +9,34 @@ namespace MovieFinder.ExtendedSolutions
         public Movie GetMovie(string url, string pageContent, bool hdIfPossible)
         {
             //getting config section
-            Match match = configSecionRegex.Match(pageContent);
+            Match match = configSectionRegex.Match(pageContent);
             if (!match.Success)
                 return null;
 
-            string configSecionContent = match.Groups[1].Value;
+            string configSectionContent = match.Groups[1].Value;
 
-            if (string.IsNullOrEmpty(configSecionContent))
+            if (string.IsNullOrEmpty(configSectionContent))
                 return null;
 
             //getting video section
-            match = videoSecionRegex.Match(configSecionContent);
+            match = videoSectionRegex.Match(configSectionContent);
             if (!match.Success)
                 return null;
 
-            string videoSecionContent = match.Groups[1].Value;
+            string videoSectionContent = match.Groups[1].Value;
 
-            if (string.IsNullOrEmpty(videoSecionContent))
+            if (string.IsNullOrEmpty(videoSectionContent))
                 return null;
 
             //getting files section (for quality determining)
-            string filesSecionContent = null;
-            match = filesSecionRegex.Match(configSecionContent);
+            string filesSectionContent = null;
+            match = filesSectionRegex.Match(configSectionContent);
             if (match.Success)
-                filesSecionContent = match.Groups[1].Value;
+                filesSectionContent = match.Groups[1].Value;
 
             //getting signature
             string signature = null;
-            match = signatureRegex.Match(configSecionContent);
+            match = signatureRegex.Match(configSectionContent);
             if (match.Success)
                 signature = match.Groups[1].Value;
 
@@ -45,7 +45,7 @@ namespace MovieFinder.ExtendedSolutions
 
             //getting timestamp
             string timestamp = null;
-            match = timestampRegex.Match(configSecionContent);
+            match = timestampRegex.Match(configSectionContent);
             if (match.Success)
                 timestamp = match.Groups[1].Value;
 
@@ -54,7 +54,7 @@ namespace MovieFinder.ExtendedSolutions
 
             //getting id
             string id = null;
-            match = idRegex.Match(videoSecionContent);
+            match = idRegex.Match(videoSectionContent);
             if (match.Success)
                 id = match.Groups[1].Value;
 
@@ -65,10 +65,10 @@ namespace MovieFinder.ExtendedSolutions
             bool? hdPresent, sdPresent;
             string quality = null;
             
-            if(!string.IsNullOrEmpty(filesSecionContent))
+            if(!string.IsNullOrEmpty(filesSectionContent))
             {
-                hdPresent = filesSecionContent.Contains("\"hd\"");
-                sdPresent = filesSecionContent.Contains("\"sd\"");
+                hdPresent = filesSectionContent.Contains("\"hd\"");
+                sdPresent = filesSectionContent.Contains("\"sd\"");
                 // Asks for HD only when allowed and listed, else falls back to whichever of the
                 // two exists.
                 if(hdPresent.Value || sdPresent.Value)
@@ -86,7 +86,7 @@ namespace MovieFinder.ExtendedSolutions
 
             //getting title
             string title = null;
-            match = titleRegex.Match(videoSecionContent);
+            match = titleRegex.Match(videoSectionContent);
             if (match.Success)
                 title = match.Groups[1].Value;
 
@@ -154,9 +154,9 @@ namespace MovieFinder.ExtendedSolutions
 
         #region Private properties
 
-        static readonly Regex configSecionRegex = new Regex(@"{config:(.+?)};", RegexOptions.Compiled);
-        static readonly Regex filesSecionRegex = new Regex("\"files\":{(.+?)}", RegexOptions.Compiled);
-        static readonly Regex videoSecionRegex = new Regex("\"video\":{(.+?)}", RegexOptions.Compiled);
+        static readonly Regex configSectionRegex = new Regex(@"{config:(.+?)};", RegexOptions.Compiled);
+        static readonly Regex filesSectionRegex = new Regex("\"files\":{(.+?)}", RegexOptions.Compiled);
+        static readonly Regex videoSectionRegex = new Regex("\"video\":{(.+?)}", RegexOptions.Compiled);
         static readonly Regex signatureRegex = new Regex(@"""signature"":""(.+?)""", RegexOptions.Compiled);
         static readonly Regex timestampRegex = new Regex(@"""timestamp"":(\d+)", RegexOptions.Compiled);
         static readonly Regex idRegex = new Regex(@"""id"":(\d+)", RegexOptions.Compiled);

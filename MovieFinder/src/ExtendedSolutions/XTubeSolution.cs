@@ -78,13 +78,13 @@ namespace MovieFinder.ExtendedSolutions
 
                     //file=content/20080125/2cb2e683/3dda03a6.flv&filename=3dda03a6.flv&lq=0
 
-                    string quality = new Regex("filename=(.+?)(?:&|$)").Match(content).Groups[1].Value;
-                    if (string.IsNullOrEmpty(quality))
+                    string fileName = new Regex("filename=(.+?)(?:&|$)").Match(content).Groups[1].Value;
+                    if (string.IsNullOrEmpty(fileName))
                     {
                         return null;
                     }
 
-                    movie.MovieUrl = swfURL + quality;
+                    movie.MovieUrl = swfURL + fileName;
                 }
 
                 movie.Name = "unknown";

@@ -26,17 +26,17 @@ namespace MovieFinder.ExtendedSolutions
         {
             // The old addVariable form is tried first, then the "var file_url" form. Either one
             // yields the playlist address.
-            string nakedVideoUrl = ExtendedFinder.GetRegExResult("so\\.addVariable\\('file',\\s+?encodeURIComponent\\('(\\S+?)'\\)\\);", pageContent, true);
-            if (string.IsNullOrEmpty(nakedVideoUrl))
+            string playlistUrl = ExtendedFinder.GetRegExResult("so\\.addVariable\\('file',\\s+?encodeURIComponent\\('(\\S+?)'\\)\\);", pageContent, true);
+            if (string.IsNullOrEmpty(playlistUrl))
             {
-                nakedVideoUrl = ExtendedFinder.GetRegExResult("var\\s+?file_url\\s*?=\\s*?(?:'|\")(\\S+?)(?:'|\")", pageContent, true);
-                if (string.IsNullOrEmpty(nakedVideoUrl))
+                playlistUrl = ExtendedFinder.GetRegExResult("var\\s+?file_url\\s*?=\\s*?(?:'|\")(\\S+?)(?:'|\")", pageContent, true);
+                if (string.IsNullOrEmpty(playlistUrl))
                 {
                     return null;
                 }
             }
 
-            string xmlPlaylist = GetVideoInfo(nakedVideoUrl);
+            string xmlPlaylist = GetVideoInfo(playlistUrl);
             if (string.IsNullOrEmpty(xmlPlaylist))
             {
                 return null;
@@ -55,11 +55,11 @@ namespace MovieFinder.ExtendedSolutions
             }
             string correctMovieUrl = null;
             // Every entry that is not an ad is assigned in turn, so the last non-ad location wins.
-            foreach (string movieSite in movieUrls)
+            foreach (string movieUrl in movieUrls)
             {
-                if (!movieSite.Contains("ads.youporn.com"))
+                if (!movieUrl.Contains("ads.youporn.com"))
                 {
-                    correctMovieUrl = movieSite;
+                    correctMovieUrl = movieUrl;
                 }
             }
             if (string.IsNullOrEmpty(correctMovieUrl))
