@@ -73,8 +73,6 @@ namespace MovieFinder.ExtendedSolutions
                 reader.Close();
             }
 
-            // Unused; the result depends only on whether any videoUrl was found.
-            bool success = new Regex("\"success\":true").IsMatch(content);
             string description = ExtendedFinder.GetRegExResult("\"Description\":\"(.+?)\",", content, false);
             string title = ExtendedFinder.GetRegExResult("\"Title\":\"(.+?)\",", content, false);
 

@@ -12,9 +12,7 @@ namespace MovieFinder.ExtendedSolutions
     /// </summary>
     public Movie GetMovie(string url, string pageContent, bool hdIfPossible)
     {
-      Movie result = new Movie();
-
-      result = GenerateMovie(pageContent, hdIfPossible);
+      Movie result = GenerateMovie(pageContent, hdIfPossible);
       
       // No link found means null; otherwise empty name and description become "Unknown".
       if (result == null || string.IsNullOrEmpty(result.MovieUrl))

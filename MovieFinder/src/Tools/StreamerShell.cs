@@ -197,8 +197,7 @@ namespace MovieFinder.Tools
             ReadMessage(e.Data);
 
             string sData = e.Data == null ? "[null]" : e.Data;
-            bool skipLogging = !loggingEnabled;
-            if (!skipLogging)
+            if (loggingEnabled)
             {
                 // Relative path, so the log goes into the current working directory, and every
                 // line appends to it without limit.
@@ -209,8 +208,7 @@ namespace MovieFinder.Tools
         void process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             string sData = e.Data == null ? "[null]" : e.Data;
-            bool skipLogging = !loggingEnabled;
-            if (!skipLogging)
+            if (loggingEnabled)
             {
                 System.IO.File.AppendAllText("output.txt", "Message=\"" + sData + "\"\r\n");
             }
